@@ -1,0 +1,9 @@
+namespace bluefinControl
+{
+    enum EResponses
+    {
+        Good,
+        Fail,
+        TimeOut,
+    }
+}

@@ -1,0 +1,10 @@
+namespace bluefinDesktop
+{
+    public enum MessageBoxResults
+    {
+        Unset,
+        OK,
+        Yes,
+        No,
+    }
+}

@@ -1,0 +1,8 @@
+namespace bluefinDesktop
+{
+    public enum eBluefinViews
+    {
+        EnterDetails,
+        Connection,
+    }
+}

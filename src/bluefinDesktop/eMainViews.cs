@@ -1,0 +1,9 @@
+namespace bluefinDesktop
+{
+    enum eMainViews
+    {
+        bluefin,
+        Help,
+        News,
+    }
+}
