@@ -68,7 +68,7 @@ namespace bluefinDesktop
         private uint m_nFileChecksum = UInt32.MaxValue;
 
         /// <summary>
-        /// Method for the data area: 1 uses SSet/SunSet keyed by m_nScramblingData, 2 uses TEASet,
+        /// Method for the data area: 1 uses SSet/SunSet keyed by m_nScramblingData, 2 uses TEASet/UnTEASet,
         /// and any other value leaves the bytes as they are. On load it is first set from the
         /// header flag, then replaced by a DATA_SCRAMBLED record.
         /// </summary>
@@ -1449,7 +1449,7 @@ namespace bluefinDesktop
                     return true;
                 }
 
-                nNextIndex = Array.IndexOf(arrData, arrToFind[0], nNextIndex + arrToFind.Length);
+                nNextIndex = Array.IndexOf(arrData, arrToFind[0], nNextIndex + 1);
             }
 
             return false;
@@ -1681,7 +1681,7 @@ namespace bluefinDesktop
                         ScramblingRoutines.SunSet(m_arrUnscrambledDataArea, 0, m_arrUnscrambledDataArea.Length, (int)m_nScramblingData);
                         break;
                     case 2:
-                        ScramblingRoutines.TEASet(m_arrUnscrambledDataArea, 0, m_arrUnscrambledDataArea.Length);
+                        ScramblingRoutines.UnTEASet(m_arrUnscrambledDataArea, 0, m_arrUnscrambledDataArea.Length);
                         break;
                     default:
                         break;

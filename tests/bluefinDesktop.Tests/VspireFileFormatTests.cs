@@ -144,26 +144,47 @@ namespace bluefinDesktop.Tests
             Assert.Equal("BF001234", vsfFile.GetBluefinSerial());
         }
 
-        [Fact]
-        public void LoadDataFromFileFindsEachMarker()
+        static VspireFileFormat LoadData(byte[] arrData, uint nScramblingMethod, uint nScramblingData)
         {
-            byte[] arrData = Encoding.ASCII.GetBytes("x SELSANIA x EVC.EVC. x BDM2GO x NOREAD x");
-            ScramblingRoutines.SSet(arrData, 0, arrData.Length, 3);
             string strPath = Path.GetTempFileName();
             try
             {
                 File.WriteAllBytes(strPath, arrData);
                 VspireFileFormat vsfFile = new VspireFileFormat();
-
-                Assert.Equal("SUCCESS", vsfFile.LoadDataFromFile(strPath, ScramblingMethod.SSET, 3));
-
-                Assert.Equal(FileTags.Selsania | FileTags.EVC | FileTags.BDM_2_Go | FileTags.No_Read, vsfFile.GetFileType());
-                Assert.Equal(arrData, vsfFile.GetData());
+                Assert.Equal("SUCCESS", vsfFile.LoadDataFromFile(strPath, nScramblingMethod, nScramblingData));
+                return vsfFile;
             }
             finally
             {
                 File.Delete(strPath);
             }
+        }
+
+        [Fact]
+        public void LoadDataFromFileFindsEachMarker()
+        {
+            byte[] arrData = Encoding.ASCII.GetBytes("x SELSANIA x EVC.EVC. x BDM2GO x NOREAD x");
+            ScramblingRoutines.SSet(arrData, 0, arrData.Length, 3);
+
+            VspireFileFormat vsfFile = LoadData(arrData, ScramblingMethod.SSET, 3);
+
+            Assert.Equal(FileTags.Selsania | FileTags.EVC | FileTags.BDM_2_Go | FileTags.No_Read, vsfFile.GetFileType());
+            Assert.Equal(arrData, vsfFile.GetData());
+        }
+
+        [Fact]
+        public void TEADataIsReadBackForTheMarkerSearch()
+        {
+            byte[] arrData = Encoding.ASCII.GetBytes("abcdSELSANIAxxxxyyyy1234");
+            ScramblingRoutines.TEASet(arrData, 0, arrData.Length);
+
+            Assert.Equal(FileTags.Selsania, LoadData(arrData, ScramblingMethod.TEA, 0).GetFileType());
+        }
+
+        [Fact]
+        public void MarkerStartingInsideAFailedCandidateIsFound()
+        {
+            Assert.Equal(FileTags.Selsania, LoadData(Encoding.ASCII.GetBytes("SSELSANIA"), ScramblingMethod.NONE, 0).GetFileType());
         }
 
         [Theory]
