@@ -20,6 +20,11 @@ namespace bluefinControl
         /// </summary>
         private static byte[] m_arrReceived;
         private static bool m_bListening;
+        /// <summary>
+        /// Held by every change of m_arrReceived, so an append on the serial worker thread and a
+        /// trim or clear on the UI thread never overwrite each other.
+        /// </summary>
+        private static readonly object m_lockReceived = new object();
 
         private ContentControl m_wndViewer;
 
@@ -48,8 +53,9 @@ namespace bluefinControl
         }
 
         /// <summary>
-        /// Runs on a serial port worker thread. New bytes are appended by building a fresh array
-        /// and swapping the field, rather than growing the existing array in place.
+        /// Runs on a serial port worker thread. New bytes are appended by building a fresh array,
+        /// filled before it is swapped into the field, rather than growing the existing array in
+        /// place.
         /// </summary>
         private static void DataReceivedHandler(
                                     object sender,
@@ -61,21 +67,23 @@ namespace bluefinControl
             byte[] arrNew = new byte[nOriginalLength];
             sp.Read(arrNew, 0, nOriginalLength);
 
-            int nLength = (m_arrReceived == null) ? 0 : m_arrReceived.Length;
-
-            byte[] arrTotal = new byte[nLength + arrNew.Length];
-            for (int i = 0; i < nLength; i++)
+            lock (m_lockReceived)
             {
-                arrTotal[i] = m_arrReceived[i];
-            }
+                int nLength = (m_arrReceived == null) ? 0 : m_arrReceived.Length;
 
-            for (int i = 0; i < arrNew.Length; i++)
-            {
-                arrTotal[nLength + i] = arrNew[i];
-            }
+                byte[] arrTotal = new byte[nLength + arrNew.Length];
+                for (int i = 0; i < nLength; i++)
+                {
+                    arrTotal[i] = m_arrReceived[i];
+                }
 
-            m_arrReceived = new byte[arrTotal.Length];
-            arrTotal.CopyTo(m_arrReceived, 0);
+                for (int i = 0; i < arrNew.Length; i++)
+                {
+                    arrTotal[nLength + i] = arrNew[i];
+                }
+
+                m_arrReceived = arrTotal;
+            }
         }
 
         private static void OnTimeOut(Object source, System.Timers.ElapsedEventArgs e)
@@ -192,13 +200,16 @@ namespace bluefinControl
                                 // Bytes beyond the matched pattern are kept for the next Listen.
                                 // Example: 5 bytes buffered and a 2-byte pattern matched leave 3
                                 // bytes in m_arrReceived.
-                                int nRemainder = m_arrReceived.Length - responsesGood[response.nIndex].Length;
-                                byte[] arrReceived = new byte[nRemainder];
-                                for (int i = 0; i < nRemainder; i++)
+                                lock (m_lockReceived)
                                 {
-                                    arrReceived[i] = m_arrReceived[i + responsesGood[response.nIndex].Length];
+                                    int nRemainder = m_arrReceived.Length - responsesGood[response.nIndex].Length;
+                                    byte[] arrReceived = new byte[nRemainder];
+                                    for (int i = 0; i < nRemainder; i++)
+                                    {
+                                        arrReceived[i] = m_arrReceived[i + responsesGood[response.nIndex].Length];
+                                    }
+                                    m_arrReceived = arrReceived;
                                 }
-                                m_arrReceived = arrReceived;
 
                                 break;
                             }
@@ -244,13 +255,16 @@ namespace bluefinControl
                                         response.nType = EResponses.Fail;
                                         response.nIndex = k;
 
-                                        int nRemainder = m_arrReceived.Length - responsesFail[response.nIndex].Length;
-                                        byte[] arrReceived = new byte[nRemainder];
-                                        for (int i = 0; i < nRemainder; i++)
+                                        lock (m_lockReceived)
                                         {
-                                            arrReceived[i] = m_arrReceived[i + responsesFail[response.nIndex].Length];
+                                            int nRemainder = m_arrReceived.Length - responsesFail[response.nIndex].Length;
+                                            byte[] arrReceived = new byte[nRemainder];
+                                            for (int i = 0; i < nRemainder; i++)
+                                            {
+                                                arrReceived[i] = m_arrReceived[i + responsesFail[response.nIndex].Length];
+                                            }
+                                            m_arrReceived = arrReceived;
                                         }
-                                        m_arrReceived = arrReceived;
                                         break;
                                     }
                                 }
@@ -286,7 +300,10 @@ namespace bluefinControl
             m_SerialPort.DiscardInBuffer();
             m_SerialPort.DiscardOutBuffer();
 
-            m_arrReceived = null;
+            lock (m_lockReceived)
+            {
+                m_arrReceived = null;
+            }
             m_bListening = bListening;
 
             // The first byte goes out alone and the rest follow after nFirstCharSpacing ms.
@@ -445,8 +462,8 @@ namespace bluefinControl
             bool bSeedFound = false;
             byte nSeed1 = 0;
             byte nSeed2 = 0;
-            // The seed request repeats until two seed bytes arrive. A refusal or timeout only sets
-            // strResult.
+            // The seed request is sent until two seed bytes arrive. A refusal or timeout returns its
+            // strResult at once.
             while(bSeedFound == false)
             {
                 byte[] arrSecurityReq1 = new byte[] { 0x51, 0x51, 0x51 }; //QQQ
@@ -463,10 +480,10 @@ namespace bluefinControl
                         break;
                     case EResponses.Fail:
                         strResult = "Refused to connect";
-                        break;
+                        return strResult;
                     case EResponses.TimeOut:
                         strResult = "Failed to connect (Timeout)";
-                        break;
+                        return strResult;
                 }
             }
 
@@ -633,7 +650,7 @@ namespace bluefinControl
 
                 // A refused or unanswered F ends the loop, leaving the status of this and later
                 // features as it was.
-                if (infoBluefin.bFeaturesAllowed == false)
+                if (response.nType != EResponses.Good)
                 {
                     break;
                 }
