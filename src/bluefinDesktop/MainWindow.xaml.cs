@@ -129,7 +129,8 @@ namespace bluefinDesktop
 				// recognised by its description on the FTDIBUS entry, the virtual COM port driver
 				// by FTSER2K in the name.
 				ManagementObjectSearcher mosDrivers = new ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver");
-				foreach (ManagementObject driver in mosDrivers.Get())
+				ManagementObjectCollection colDrivers = mosDrivers.Get();
+				foreach (ManagementObject driver in colDrivers)
 				{
 					if (driver.GetPropertyValue("Name") != null &&
 						!String.IsNullOrEmpty(driver.GetPropertyValue("Name").ToString()))
@@ -153,7 +154,10 @@ namespace bluefinDesktop
 						if (strDriverName.Contains("FTSER2K"))
 							bVCPDriver = true;
 					}
+					driver.Dispose();
 				}
+				colDrivers.Dispose();
+				mosDrivers.Dispose();
 				if (bBluefinDriver == true && bVCPDriver == true)
 				{
 					viewBluefin.canvasDriverWarning.Visibility = Visibility.Hidden;

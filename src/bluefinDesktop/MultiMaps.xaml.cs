@@ -28,7 +28,8 @@ namespace bluefinDesktop
 
         private void OnSelect(object sender, SelectionChangedEventArgs e)
         {
-            textBlockDescription.Text = m_listRemaps[listBoxRemaps.SelectedIndex].strDescription;
+            // A deselected list gives index -1, which shows no description.
+            textBlockDescription.Text = (listBoxRemaps.SelectedIndex >= 0) ? m_listRemaps[listBoxRemaps.SelectedIndex].strDescription : "";
         }
 
         private void OnProgramBluefin(object sender, RoutedEventArgs e)

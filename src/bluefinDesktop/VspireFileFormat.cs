@@ -187,10 +187,18 @@ namespace bluefinDesktop
             InitData();
         }
 
+        /// <summary>
+        /// Throws an IOException holding LoadFile's message when the file cannot be read or is
+        /// refused.
+        /// </summary>
         public VspireFileFormat(String strFilepath)
         {
             InitData();
-            LoadFile(strFilepath);
+            String strError = LoadFile(strFilepath);
+            if (strError != "SUCCESS")
+            {
+                throw new IOException(strError);
+            }
         }
 
         ~VspireFileFormat()
@@ -407,7 +415,7 @@ namespace bluefinDesktop
         /// </summary>
         public void ProcessRawData(byte[] arrFileData)
         {
-            ResetData();
+            InitData();
 
             // Verify Magic Numbers
             int nIndex = 0;
@@ -731,8 +739,8 @@ namespace bluefinDesktop
                         // so one embedded file's records may appear in any order.
                         vsfTemp = GetDataFromIndex(uiInternalIndex, true);
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
-                        m_nScramblingMethod = (uint)GetIntFromArray(arrFileData, ref nIndex);
-                        m_nScramblingData = (uint)GetIntFromArray(arrFileData, ref nIndex);
+                        vsfTemp.m_nScramblingMethod = (uint)GetIntFromArray(arrFileData, ref nIndex);
+                        vsfTemp.m_nScramblingData = (uint)GetIntFromArray(arrFileData, ref nIndex);
                         if (vsfTemp.GetData() != null)
                         {
                             if (vsfTemp.GetDataSize() > 0)
@@ -821,7 +829,9 @@ namespace bluefinDesktop
                         {
                             arrDataArea[i] = arrFileData[nIndex++];
                         }
-                        vsfTemp.SetData(arrDataArea);
+                        // Stored bytes, kept as they are like the main DATA record; SetData would
+                        // scramble them again with the method just read.
+                        vsfTemp.m_arrDataArea = arrDataArea;
 
                         vsfTemp.InitialiseUnscrambledData(vsfTemp.GetData());
 
@@ -987,12 +997,15 @@ namespace bluefinDesktop
                     strError = ex.Message;
                 }
 
-                UpdateFieldsFromData();
+                if (m_arrDataArea != null)
+                {
+                    UpdateFieldsFromData();
+                }
             }
             else
             {
                 VspireFileFormat vsfTemp = GetDataFromIndex(nIndex, true);
-                vsfTemp.LoadDataFromFile(strFilepath, nScramblingMethod, nScramblingData, 0);
+                strError = vsfTemp.LoadDataFromFile(strFilepath, nScramblingMethod, nScramblingData, 0);
             }
             
             return strError;
@@ -1230,29 +1243,34 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, m_nScramblingMethod);
                 WriteToDestination(ref arrTempDest, m_nScramblingData);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_DATA_LENGTH & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)4;
-                WriteToDestination(ref arrTempDest, uiTemp2);
-                WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, m_nDataSize);
+                // As for the main file, the data records are written only when a size is known,
+                // so an embedded file made by an indexed setter or getter saves without data.
+                if (m_nDataSize != UInt32.MaxValue)
+                {
+                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_LENGTH & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiTemp = (uint)4;
+                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiTemp);
+                    WriteToDestination(ref arrTempDest, m_nDataSize);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_DATA_CHECKSUM & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)4;
-                WriteToDestination(ref arrTempDest, uiTemp2);
-                WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, m_nCRCChecksum);
+                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_CHECKSUM & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiTemp = (uint)4;
+                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiTemp);
+                    WriteToDestination(ref arrTempDest, m_nCRCChecksum);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_DATA_HASH & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)20;
-                WriteToDestination(ref arrTempDest, uiTemp2);
-                WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, m_arrDataHash);
+                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_HASH & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiTemp = (uint)20;
+                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiTemp);
+                    WriteToDestination(ref arrTempDest, m_arrDataHash);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_DATA & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = m_nDataSize;
-                WriteToDestination(ref arrTempDest, uiTemp2);
-                WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, m_arrDataArea);
+                    uiTemp2 = (((UInt32)LABELS.ADD_DATA & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiTemp = m_nDataSize;
+                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiTemp);
+                    WriteToDestination(ref arrTempDest, m_arrDataArea);
+                }
 
                 uiTemp2 = (((UInt32)LABELS.ADD_FILE_NAME & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = (uint)m_strTitle.Length;
@@ -1320,7 +1338,6 @@ namespace bluefinDesktop
                 if (vsfTemp != null)
                 {
                     byte[] arrTemp = null;
-                    vsfTemp.SetCRCChecksum(0);
                     // No padding for embedded files, so padding is applied once at the very end.
                     // Their bytes enter this object's running sum only after FILE_CHECKSUM has
                     // been written.

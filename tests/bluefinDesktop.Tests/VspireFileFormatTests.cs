@@ -126,6 +126,58 @@ namespace bluefinDesktop.Tests
         }
 
         [Fact]
+        public void EmbeddedFileKeepsItsOwnScramblingThroughSaveAndLoad()
+        {
+            byte[] arrMap = Encoding.ASCII.GetBytes("x EVC.EVC. x");
+            ScramblingRoutines.SSet(arrMap, 0, arrMap.Length, 3);
+            string strPath = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(strPath, arrMap);
+                VspireFileFormat vsfMulti = MakeBluefinFile();
+                Assert.Equal("SUCCESS", vsfMulti.LoadDataFromFile(strPath, ScramblingMethod.SSET, 3, 1));
+
+                VspireFileFormat vsfFile = Load(MakePlainFile(vsfMulti));
+
+                Assert.Equal(arrMap, vsfFile.GetData(1));
+                vsfFile.UpdateFieldsFromData();
+                vsfFile.GetDataFromIndex(1, false).UpdateFieldsFromData();
+                Assert.Equal(FileTags.Selsania, vsfFile.GetFileType());
+                Assert.Equal(FileTags.EVC, vsfFile.GetFileType(1));
+            }
+            finally
+            {
+                File.Delete(strPath);
+            }
+        }
+
+        [Fact]
+        public void EmbeddedFileWithoutDataIsSaved()
+        {
+            VspireFileFormat vsfMulti = MakeBluefinFile();
+            vsfMulti.SetBluefinSerial("BF005678", 1);
+
+            VspireFileFormat vsfFile = Load(MakePlainFile(vsfMulti));
+
+            Assert.Equal("BF005678", vsfFile.GetBluefinSerial(1));
+            Assert.Null(vsfFile.GetData(1));
+        }
+
+        [Fact]
+        public void SecondContainerParsesIntoTheSameObject()
+        {
+            VspireFileFormat vsfFile = Load(MakePlainFile(MakeBluefinFile()));
+            VspireFileFormat vsfOther = MakeBluefinFile();
+            vsfOther.SetData(Encoding.ASCII.GetBytes("other map"));
+            byte[] arrFile = MakePlainFile(vsfOther);
+            ScramblingRoutines.SSet(arrFile, 12, arrFile.Length - 12, 2);
+
+            vsfFile.ProcessRawData(arrFile);
+
+            Assert.Equal("other map", Encoding.ASCII.GetString(vsfFile.GetData()));
+        }
+
+        [Fact]
         public void TEAFileLoads()
         {
             List<byte> listFile = new List<byte>(MakePlainFile(MakeBluefinFile()));
@@ -182,6 +234,16 @@ namespace bluefinDesktop.Tests
         }
 
         [Fact]
+        public void LoadDataFromAMissingFileLeavesNoData()
+        {
+            VspireFileFormat vsfFile = new VspireFileFormat();
+
+            vsfFile.LoadDataFromFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), ScramblingMethod.NONE, 0);
+
+            Assert.Null(vsfFile.GetData());
+        }
+
+        [Fact]
         public void MarkerStartingInsideAFailedCandidateIsFound()
         {
             Assert.Equal(FileTags.Selsania, LoadData(Encoding.ASCII.GetBytes("SSELSANIA"), ScramblingMethod.NONE, 0).GetFileType());
@@ -226,6 +288,27 @@ namespace bluefinDesktop.Tests
             VSFFException ex = Assert.Throws<VSFFException>(() => Load(arrFile));
 
             Assert.Equal(strMessage, ex.GetMessage());
+        }
+
+        [Fact]
+        public void CorruptFileIsRefusedByTheConstructor()
+        {
+            byte[] arrFile = MakePlainFile(MakeBluefinFile());
+            arrFile[FindLabel(arrFile, 0x5A96000A) + 8] ^= 1;
+            ScramblingRoutines.SSet(arrFile, 12, arrFile.Length - 12, 2);
+            string strPath = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(strPath, arrFile);
+
+                IOException ex = Assert.Throws<IOException>(() => new VspireFileFormat(strPath));
+
+                Assert.Equal("Corrupt file, CRC incorrect", ex.Message);
+            }
+            finally
+            {
+                File.Delete(strPath);
+            }
         }
     }
 }
