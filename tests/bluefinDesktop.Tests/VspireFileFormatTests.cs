@@ -130,25 +130,15 @@ namespace bluefinDesktop.Tests
         {
             byte[] arrMap = Encoding.ASCII.GetBytes("x EVC.EVC. x");
             ScramblingRoutines.SSet(arrMap, 0, arrMap.Length, 3);
-            string strPath = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllBytes(strPath, arrMap);
-                VspireFileFormat vsfMulti = MakeBluefinFile();
-                Assert.Equal("SUCCESS", vsfMulti.LoadDataFromFile(strPath, ScramblingMethod.SSET, 3, 1));
+            VspireFileFormat vsfMulti = LoadData(arrMap, ScramblingMethod.SSET, 3, MakeBluefinFile(), 1);
 
-                VspireFileFormat vsfFile = Load(MakePlainFile(vsfMulti));
+            VspireFileFormat vsfFile = Load(MakePlainFile(vsfMulti));
 
-                Assert.Equal(arrMap, vsfFile.GetData(1));
-                vsfFile.UpdateFieldsFromData();
-                vsfFile.GetDataFromIndex(1, false).UpdateFieldsFromData();
-                Assert.Equal(FileTags.Selsania, vsfFile.GetFileType());
-                Assert.Equal(FileTags.EVC, vsfFile.GetFileType(1));
-            }
-            finally
-            {
-                File.Delete(strPath);
-            }
+            Assert.Equal(arrMap, vsfFile.GetData(1));
+            vsfFile.UpdateFieldsFromData();
+            vsfFile.GetDataFromIndex(1, false).UpdateFieldsFromData();
+            Assert.Equal(FileTags.Selsania, vsfFile.GetFileType());
+            Assert.Equal(FileTags.EVC, vsfFile.GetFileType(1));
         }
 
         [Fact]
@@ -196,14 +186,18 @@ namespace bluefinDesktop.Tests
             Assert.Equal("BF001234", vsfFile.GetBluefinSerial());
         }
 
-        static VspireFileFormat LoadData(byte[] arrData, uint nScramblingMethod, uint nScramblingData)
+        /// <summary>
+        /// Loads arrData through a file into vsfFile (a new one when null) at nIndex.
+        /// </summary>
+        static VspireFileFormat LoadData(byte[] arrData, uint nScramblingMethod, uint nScramblingData,
+                                         VspireFileFormat vsfFile = null, uint nIndex = 0)
         {
             string strPath = Path.GetTempFileName();
             try
             {
                 File.WriteAllBytes(strPath, arrData);
-                VspireFileFormat vsfFile = new VspireFileFormat();
-                Assert.Equal("SUCCESS", vsfFile.LoadDataFromFile(strPath, nScramblingMethod, nScramblingData));
+                vsfFile = vsfFile ?? new VspireFileFormat();
+                Assert.Equal("SUCCESS", vsfFile.LoadDataFromFile(strPath, nScramblingMethod, nScramblingData, nIndex));
                 return vsfFile;
             }
             finally
