@@ -378,7 +378,7 @@ namespace bluefinDesktop
             uint nMagicKey1 = (uint)GetIntFromArray(arrFileData, ref nIndex);
             uint nMagicKey2 = (uint)GetIntFromArray(arrFileData, ref nIndex);
 
-            if (nMagicKey1 != 0x459163A2 || nMagicKey2 != 0x27D3A7E7)
+            if (nMagicKey1 != VSF_Definitions.MagicNumberHi || nMagicKey2 != VSF_Definitions.MagicNumberLo)
             {
                 // Wrong key signiture
                 return false;
@@ -393,14 +393,14 @@ namespace bluefinDesktop
             nVersionFF = (short)(nVersionFF & 0xFFF);
             // Format 0 accepts any data version, format 1 accepts data versions up to 4, and
             // anything higher is rejected.
-            if (nVersionFF == 1)
+            if (nVersionFF == VSF_Definitions.VersionMajor)
             {
-                if (nVersionD > 4)
+                if (nVersionD > VSF_Definitions.VersionMinor)
                 {
                     return false;
                 }
             }
-            else if (nVersionFF > 1)
+            else if (nVersionFF > VSF_Definitions.VersionMajor)
             {
                 return false;
             }
@@ -422,7 +422,7 @@ namespace bluefinDesktop
             uint nMagicKey1 = (uint)GetIntFromArray(arrFileData, ref nIndex);
             uint nMagicKey2 = (uint)GetIntFromArray(arrFileData, ref nIndex);
 
-            if (nMagicKey1 != 0x459163A2 || nMagicKey2 != 0x27D3A7E7)
+            if (nMagicKey1 != VSF_Definitions.MagicNumberHi || nMagicKey2 != VSF_Definitions.MagicNumberLo)
             {
                 // Wrong key signiture
                 throw new VSFFException(VSFFException.FF_ERRORS.NO_MAGIC_NUMBER);
@@ -449,15 +449,15 @@ namespace bluefinDesktop
             }
 
             nVersionFF = (short)(nVersionFF & 0xFFF);
-            if (nVersionFF == 1)
+            if (nVersionFF == VSF_Definitions.VersionMajor)
             {
-                if (nVersionD > 4)
+                if (nVersionD > VSF_Definitions.VersionMinor)
                 {
                     // Version mismatch
                     throw new VSFFException(VSFFException.FF_ERRORS.WRONG_VERSION);
                 }
             }
-            else if (nVersionFF > 1)
+            else if (nVersionFF > VSF_Definitions.VersionMajor)
             {
                 // Version mismatch
                 throw new VSFFException(VSFFException.FF_ERRORS.WRONG_VERSION);
@@ -1072,21 +1072,21 @@ namespace bluefinDesktop
 
             if (m_nInternalIndex == 0)
             {
-                WriteToDestination(ref arrTempDest, (uint)0x459163A2);
-                WriteToDestination(ref arrTempDest, (uint)0x27D3A7E7);
+                WriteToDestination(ref arrTempDest, VSF_Definitions.MagicNumberHi);
+                WriteToDestination(ref arrTempDest, VSF_Definitions.MagicNumberLo);
 
                 switch (m_nScrambleFileMethod)
                 {
                     case 1:
-                        WriteToDestination(ref arrTempDest, (ushort)1);
-                        WriteToDestination(ref arrTempDest, (ushort)4);
+                        WriteToDestination(ref arrTempDest, VSF_Definitions.VersionMajor);
+                        WriteToDestination(ref arrTempDest, VSF_Definitions.VersionMinor);
                         break;
                     case 2:
                         // 0x1000 is the flag ProcessRawData uses to pick UnTEASet, and the low
                         // bits give format version 1.
                         ushort nTemp = 0x1001;
                         WriteToDestination(ref arrTempDest, nTemp);
-                        WriteToDestination(ref arrTempDest, (ushort)4);
+                        WriteToDestination(ref arrTempDest, VSF_Definitions.VersionMinor);
                         break;
                     default:
                         break;
