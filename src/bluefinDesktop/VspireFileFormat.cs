@@ -72,13 +72,13 @@ namespace bluefinDesktop
         /// and any other value leaves the bytes as they are. On load it is first set from the
         /// header flag, then replaced by a DATA_SCRAMBLED record.
         /// </summary>
-        private uint m_nScramblingMethod = 0;
+        private uint m_nScramblingMethod = ScramblingMethod.NONE;
         private uint m_nScramblingData = 0;
         /// <summary>
         /// Whole-file method used on save: 1 writes version word 1 and scrambles with SSet key 2; 2
         /// writes version word 0x1001, pads and scrambles with TEASet.
         /// </summary>
-        private uint m_nScrambleFileMethod = 1;
+        private uint m_nScrambleFileMethod = ScramblingMethod.SSET;
 
         private uint m_nAppType = 0;
         /// <summary>
@@ -296,9 +296,9 @@ namespace bluefinDesktop
             m_nFileChecksum = UInt32.MaxValue;
 
             // Data Encryption
-            m_nScramblingMethod = 0;
+            m_nScramblingMethod = ScramblingMethod.NONE;
             m_nScramblingData = 0;
-            m_nScrambleFileMethod = 1;
+            m_nScrambleFileMethod = ScramblingMethod.SSET;
 
             m_nAppType = 0;
             m_nDatabaseSection = 0x00; 
@@ -435,14 +435,14 @@ namespace bluefinDesktop
             // The header is never scrambled, so the version word can be read before unscrambling.
             if ((nVersionFF & 0x1000) == 0x1000)  // Top bit denotes different scrambling method
             {
-                m_nScramblingMethod = 2;
+                m_nScramblingMethod = ScramblingMethod.TEA;
                 // The records below are read straight from arrFileData, so these routines are
                 // expected to rewrite the caller's array from byte 12 onward.
                 ScramblingRoutines.UnTEASet(arrFileData, 12, arrFileData.Length - 12);
             }
             else
             {
-                m_nScramblingMethod = 1;
+                m_nScramblingMethod = ScramblingMethod.SSET;
                 int nKey = 2;
                 // Key 2 matches the SSet key 2 that CreateFile uses for method 1.
                 ScramblingRoutines.SunSet(arrFileData, 12, arrFileData.Length - 12, nKey);
@@ -1034,25 +1034,25 @@ namespace bluefinDesktop
             // File Type - Selsania
             if (ArraySearch(m_arrUnscrambledDataArea, Encoding.ASCII.GetBytes("SELSANIA")))
             {
-                m_nFileType |= 0x0001;
+                m_nFileType |= FileTags.Selsania;
             }
 
             // File Type - Uprev
             if (ArraySearch(m_arrUnscrambledDataArea, Encoding.ASCII.GetBytes("EVC.EVC.")))
             {
-                m_nFileType |= 0x0002;
+                m_nFileType |= FileTags.EVC;
             }
 
             // File Type - Protected
             if (ArraySearch(m_arrUnscrambledDataArea, Encoding.ASCII.GetBytes("NOREAD")))
             {
-                m_nFileType |= 0x0008;
+                m_nFileType |= FileTags.No_Read;
             }
 
             // File Type - BDM
             if (ArraySearch(m_arrUnscrambledDataArea, Encoding.ASCII.GetBytes("BDM2GO")))
             {
-                m_nFileType |= 0x0004;
+                m_nFileType |= FileTags.BDM_2_Go;
             }
         }
 
@@ -1077,11 +1077,11 @@ namespace bluefinDesktop
 
                 switch (m_nScrambleFileMethod)
                 {
-                    case 1:
+                    case ScramblingMethod.SSET:
                         WriteToDestination(ref arrTempDest, VSF_Definitions.VersionMajor);
                         WriteToDestination(ref arrTempDest, VSF_Definitions.VersionMinor);
                         break;
-                    case 2:
+                    case ScramblingMethod.TEA:
                         // 0x1000 is the flag ProcessRawData uses to pick UnTEASet, and the low
                         // bits give format version 1.
                         ushort nTemp = 0x1001;
@@ -1347,7 +1347,7 @@ namespace bluefinDesktop
                 }
             }
 
-            if (m_nScrambleFileMethod == 2)
+            if (m_nScrambleFileMethod == ScramblingMethod.TEA)
             {
                 if (bPadFile)
                 {
@@ -1382,10 +1382,10 @@ namespace bluefinDesktop
 
             switch (m_nScrambleFileMethod)
             {
-                case 1:
+                case ScramblingMethod.SSET:
                     ScramblingRoutines.SSet(arrTemp, 12, arrTemp.Length - 12, 2);
                     break;
-                case 2:
+                case ScramblingMethod.TEA:
                     ScramblingRoutines.TEASet(arrTemp, 12, arrTemp.Length - 12);
                     break;
                 default:
@@ -1636,10 +1636,10 @@ namespace bluefinDesktop
 
                 switch (m_nScramblingMethod)
                 {
-                    case 1:
+                    case ScramblingMethod.SSET:
                         ScramblingRoutines.SSet(m_arrDataArea, 0, nLength, (int)m_nScramblingData);
                         break;
-                    case 2:
+                    case ScramblingMethod.TEA:
                         ScramblingRoutines.TEASet(m_arrDataArea, 0, nLength);
                         break;
                     default:
@@ -1694,10 +1694,10 @@ namespace bluefinDesktop
 
                 switch (m_nScramblingMethod)
                 {
-                    case 1:
+                    case ScramblingMethod.SSET:
                         ScramblingRoutines.SunSet(m_arrUnscrambledDataArea, 0, m_arrUnscrambledDataArea.Length, (int)m_nScramblingData);
                         break;
-                    case 2:
+                    case ScramblingMethod.TEA:
                         ScramblingRoutines.UnTEASet(m_arrUnscrambledDataArea, 0, m_arrUnscrambledDataArea.Length);
                         break;
                     default:
