@@ -443,9 +443,8 @@ namespace bluefinDesktop
             else
             {
                 m_nScramblingMethod = ScramblingMethod.SSET;
-                int nKey = 2;
                 // Key 2 matches the SSet key 2 that CreateFile uses for method 1.
-                ScramblingRoutines.SunSet(arrFileData, 12, arrFileData.Length - 12, nKey);
+                ScramblingRoutines.SunSet(arrFileData, 12, arrFileData.Length - 12, 2);
             }
 
             nVersionFF = (short)(nVersionFF & 0xFFF);
@@ -471,7 +470,7 @@ namespace bluefinDesktop
             // A record label must start at least 5 bytes before the end. With a length of 100, a
             // label at index 96 is never read. Trailing zero padding from TEA-style saves gives a
             // label with a zero low byte, which stops the loop cleanly.
-            while ((nIndex < arrFileData.Length - 4) && (((nLabel = GetIntFromArray(arrFileData, ref nIndex)) & (int)0xFF) != 0))
+            while ((nIndex < arrFileData.Length - 4) && (((nLabel = GetIntFromArray(arrFileData, ref nIndex)) & 0xFF) != 0))
             {
                 // Label 0x5B96030C gives index 3 here, and the mask below turns it into ADD_DATA.
                 uiInternalIndex = (UInt32)((nLabel >> 8) & 0xFF);
@@ -1091,22 +1090,22 @@ namespace bluefinDesktop
                     default:
                         break;
                 }
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.FILE_TYPE);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nFileType);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.VKEY_REQUIRED);
                 WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, (uint)m_nVKeyType);
+                WriteToDestination(ref arrTempDest, m_nVKeyType);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.CUSTOMER_TYPE);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nCustomerType);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.CUSTOMER_NUMBER);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nCustomerNumber);
@@ -1139,7 +1138,7 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strDateCreated);
 
-                uiTemp = (uint)8;
+                uiTemp = 8;
                 WriteToDestination(ref arrTempDest, LABELS.DATA_SCRAMBLED);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nScramblingMethod);
@@ -1149,17 +1148,17 @@ namespace bluefinDesktop
                 // length, CRC and hash before the data.
                 if (m_nDataSize != UInt32.MaxValue)
                 {
-                    uiTemp = (uint)4;
+                    uiTemp = 4;
                     WriteToDestination(ref arrTempDest, LABELS.DATA_LENGTH);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nDataSize);
 
-                    uiTemp = (uint)4;
+                    uiTemp = 4;
                     WriteToDestination(ref arrTempDest, LABELS.DATA_CHECKSUM);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nCRCChecksum);
 
-                    uiTemp = (uint)20;
+                    uiTemp = 20;
                     WriteToDestination(ref arrTempDest, LABELS.DATA_HASH);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_arrDataHash);
@@ -1170,7 +1169,7 @@ namespace bluefinDesktop
                     WriteToDestination(ref arrTempDest, m_arrDataArea);
                 }
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 // The value written is the sum at call time. It covers every non-string byte
                 // written so far, including this record's label and length. Example: an earlier
                 // sum of 0x3A10, plus label bytes 0D 00 96 5A (0xFD) and length bytes 04 00 00 00
@@ -1179,7 +1178,7 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nFileChecksum);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.APP_TYPE);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nAppType);
@@ -1199,21 +1198,21 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strBluefinSerial);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.BLUEFIN_LOCATION);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nBluefinLocation);
 
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, LABELS.BLUEFIN_DATABASE_SECTION);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nDatabaseSection);
 
                 // Always declared as 32 bytes; see the field comment.
-                uiTemp = (uint)32;
+                uiTemp = 32;
                 WriteToDestination(ref arrTempDest, LABELS.BLUEFIN_CHECKSUMS);
                 WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, (byte[])m_arrBluefinChecksums);
+                WriteToDestination(ref arrTempDest, m_arrBluefinChecksums);
 
                 // Extended
                 uiTemp = (uint)m_strECUID.Length;
@@ -1221,12 +1220,12 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strECUID);
 
-                uiTemp = (uint)64;
+                uiTemp = 64;
                 WriteToDestination(ref arrTempDest, LABELS.SECURITY_RESPONSE);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecurityResponse);
                 
-                uiTemp = (uint)8;
+                uiTemp = 8;
                 WriteToDestination(ref arrTempDest, LABELS.SECURITY_SEED);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecuritySeed);
@@ -1237,7 +1236,7 @@ namespace bluefinDesktop
                 // Index 3 gives 0x5B96030F. m_nInternalIndex must be 1 to 255, because the loader
                 // reads only one byte of index.
                 UInt32 uiTemp2 = (((UInt32)LABELS.ADD_DATA_SCRAMBLED & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)8;
+                uiTemp = 8;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nScramblingMethod);
@@ -1248,19 +1247,19 @@ namespace bluefinDesktop
                 if (m_nDataSize != UInt32.MaxValue)
                 {
                     uiTemp2 = (((UInt32)LABELS.ADD_DATA_LENGTH & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                    uiTemp = (uint)4;
+                    uiTemp = 4;
                     WriteToDestination(ref arrTempDest, uiTemp2);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nDataSize);
 
                     uiTemp2 = (((UInt32)LABELS.ADD_DATA_CHECKSUM & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                    uiTemp = (uint)4;
+                    uiTemp = 4;
                     WriteToDestination(ref arrTempDest, uiTemp2);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nCRCChecksum);
 
                     uiTemp2 = (((UInt32)LABELS.ADD_DATA_HASH & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                    uiTemp = (uint)20;
+                    uiTemp = 20;
                     WriteToDestination(ref arrTempDest, uiTemp2);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_arrDataHash);
@@ -1291,22 +1290,22 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, m_strBluefinSerial);
 
                 uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_LOCATION & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nBluefinLocation);
 
                 uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_DATABASE_SECTION & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)4;
+                uiTemp = 4;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nDatabaseSection);
 
                 uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_CHECKSUMS & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)32;
+                uiTemp = 32;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
-                WriteToDestination(ref arrTempDest, (byte[])m_arrBluefinChecksums);
+                WriteToDestination(ref arrTempDest, m_arrBluefinChecksums);
 
                 // Extended
                 uiTemp2 = (((UInt32)LABELS.ADD_ECU_ID & 0xFFFF00FF) | (m_nInternalIndex << 8));
@@ -1316,13 +1315,13 @@ namespace bluefinDesktop
                 WriteToDestination(ref arrTempDest, m_strECUID);
 
                 uiTemp2 = (((UInt32)LABELS.ADD_SECURITY_RESPONSE & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)64;
+                uiTemp = 64;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecurityResponse);
 
                 uiTemp2 = (((UInt32)LABELS.ADD_SECURITY_SEED & 0xFFFF00FF) | (m_nInternalIndex << 8));
-                uiTemp = (uint)8;
+                uiTemp = 8;
                 WriteToDestination(ref arrTempDest, uiTemp2);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecuritySeed);
