@@ -588,12 +588,12 @@ namespace bluefinDesktop
                         break;
                     case LABELS.DATA_LENGTH:
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
-                        uint uiTemp = (uint)GetIntFromArray(arrFileData, ref nIndex);
+                        uint nDataLength = (uint)GetIntFromArray(arrFileData, ref nIndex);
                         if (m_nDataSize == UInt32.MaxValue)
                         {
-                            m_nDataSize = uiTemp;
+                            m_nDataSize = nDataLength;
                         }
-                        else if (m_nDataSize != uiTemp)
+                        else if (m_nDataSize != nDataLength)
                         {
                             throw new VSFFException(VSFFException.FF_ERRORS.CORRUPT_FILE_DATA_LENGTH);
                         }
@@ -693,9 +693,9 @@ namespace bluefinDesktop
                         EnsureAvailable(arrFileData, nIndex, nTemp);
                         // Keeps at most the first 32 bytes, but skips the full declared length so
                         // the next label stays aligned.
-                        int nTemp2 = (nTemp > 32) ? 32 : nTemp;
-                        m_arrBluefinChecksums = new byte[nTemp2];
-                        for (int i = 0; i < nTemp2; i++)
+                        int nChecksumLength = (nTemp > 32) ? 32 : nTemp;
+                        m_arrBluefinChecksums = new byte[nChecksumLength];
+                        for (int i = 0; i < nChecksumLength; i++)
                         {
                             m_arrBluefinChecksums[i] = arrFileData[nIndex + i];
                         }
@@ -712,9 +712,9 @@ namespace bluefinDesktop
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
                         EnsureAvailable(arrFileData, nIndex, nTemp);
                         // Keeps at most 64 bytes and skips the full declared length.
-                        int nTemp3 = (nTemp > 64) ? 64 : nTemp;
-                        m_arrSecurityResponse = new byte[nTemp3];
-                        for (int i=0; i<nTemp3; i++)
+                        int nResponseLength = (nTemp > 64) ? 64 : nTemp;
+                        m_arrSecurityResponse = new byte[nResponseLength];
+                        for (int i=0; i<nResponseLength; i++)
                         {
                             m_arrSecurityResponse[i] = arrFileData[nIndex + i];
                         }
@@ -724,9 +724,9 @@ namespace bluefinDesktop
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
                         EnsureAvailable(arrFileData, nIndex, nTemp);
                         // Keeps at most 8 bytes and skips the full declared length.
-                        int nTemp4 = (nTemp > 8) ? 8 : nTemp;
-                        m_arrSecuritySeed = new byte[nTemp4];
-                        for (int i = 0; i < nTemp4; i++)
+                        int nSeedLength = (nTemp > 8) ? 8 : nTemp;
+                        m_arrSecuritySeed = new byte[nSeedLength];
+                        for (int i = 0; i < nSeedLength; i++)
                         {
                             m_arrSecuritySeed[i] = arrFileData[nIndex + i];
                         }
@@ -751,12 +751,12 @@ namespace bluefinDesktop
                     case LABELS.ADD_DATA_LENGTH:
                         vsfTemp = GetDataFromIndex(uiInternalIndex, true);
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
-                        uint uiTemp2 = (uint)GetIntFromArray(arrFileData, ref nIndex);
+                        uint nTempDataLength = (uint)GetIntFromArray(arrFileData, ref nIndex);
                         if (vsfTemp.GetDataSize() == UInt32.MaxValue)
                         {
-                            vsfTemp.SetDataSize(uiTemp2);
+                            vsfTemp.SetDataSize(nTempDataLength);
                         }
-                        else if (vsfTemp.GetDataSize() != uiTemp2)
+                        else if (vsfTemp.GetDataSize() != nTempDataLength)
                         {
                             throw new VSFFException(VSFFException.FF_ERRORS.CORRUPT_FILE_DATA_LENGTH);
                         }
@@ -764,8 +764,8 @@ namespace bluefinDesktop
                     case LABELS.ADD_DATA_CHECKSUM:
                         vsfTemp = GetDataFromIndex(uiInternalIndex, true);
                         nTemp = GetIntFromArray(arrFileData, ref nIndex);
-                        uint uiTemp3 = (uint)GetIntFromArray(arrFileData, ref nIndex);
-                        vsfTemp.SetCRCChecksum(uiTemp3);
+                        uint nTempChecksum = (uint)GetIntFromArray(arrFileData, ref nIndex);
+                        vsfTemp.SetCRCChecksum(nTempChecksum);
                         if (vsfTemp.GetData() != null)
                         {
                             if (vsfTemp.GetDataSize() > 0)
@@ -1235,9 +1235,9 @@ namespace bluefinDesktop
             {
                 // Index 3 gives 0x5B96030F. m_nInternalIndex must be 1 to 255, because the loader
                 // reads only one byte of index.
-                UInt32 uiTemp2 = (((UInt32)LABELS.ADD_DATA_SCRAMBLED & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                UInt32 uiLabel = (((UInt32)LABELS.ADD_DATA_SCRAMBLED & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 8;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nScramblingMethod);
                 WriteToDestination(ref arrTempDest, m_nScramblingData);
@@ -1246,83 +1246,83 @@ namespace bluefinDesktop
                 // so an embedded file made by an indexed setter or getter saves without data.
                 if (m_nDataSize != UInt32.MaxValue)
                 {
-                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_LENGTH & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiLabel = (((UInt32)LABELS.ADD_DATA_LENGTH & 0xFFFF00FF) | (m_nInternalIndex << 8));
                     uiTemp = 4;
-                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiLabel);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nDataSize);
 
-                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_CHECKSUM & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiLabel = (((UInt32)LABELS.ADD_DATA_CHECKSUM & 0xFFFF00FF) | (m_nInternalIndex << 8));
                     uiTemp = 4;
-                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiLabel);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_nCRCChecksum);
 
-                    uiTemp2 = (((UInt32)LABELS.ADD_DATA_HASH & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiLabel = (((UInt32)LABELS.ADD_DATA_HASH & 0xFFFF00FF) | (m_nInternalIndex << 8));
                     uiTemp = 20;
-                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiLabel);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_arrDataHash);
 
-                    uiTemp2 = (((UInt32)LABELS.ADD_DATA & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                    uiLabel = (((UInt32)LABELS.ADD_DATA & 0xFFFF00FF) | (m_nInternalIndex << 8));
                     uiTemp = m_nDataSize;
-                    WriteToDestination(ref arrTempDest, uiTemp2);
+                    WriteToDestination(ref arrTempDest, uiLabel);
                     WriteToDestination(ref arrTempDest, uiTemp);
                     WriteToDestination(ref arrTempDest, m_arrDataArea);
                 }
 
-                uiTemp2 = (((UInt32)LABELS.ADD_FILE_NAME & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_FILE_NAME & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = (uint)m_strTitle.Length;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strTitle);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_FILE_DESCRIPTION & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_FILE_DESCRIPTION & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = (uint)m_strDescription.Length;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strDescription);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_SERIAL & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_BLUEFIN_SERIAL & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = (uint)m_strBluefinSerial.Length;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_strBluefinSerial);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_LOCATION & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_BLUEFIN_LOCATION & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 4;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nBluefinLocation);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_DATABASE_SECTION & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_BLUEFIN_DATABASE_SECTION & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 4;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_nDatabaseSection);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_BLUEFIN_CHECKSUMS & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_BLUEFIN_CHECKSUMS & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 32;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrBluefinChecksums);
 
                 // Extended
-                uiTemp2 = (((UInt32)LABELS.ADD_ECU_ID & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_ECU_ID & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = (uint)m_strECUID.Length;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);                
                 WriteToDestination(ref arrTempDest, m_strECUID);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_SECURITY_RESPONSE & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_SECURITY_RESPONSE & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 64;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecurityResponse);
 
-                uiTemp2 = (((UInt32)LABELS.ADD_SECURITY_SEED & 0xFFFF00FF) | (m_nInternalIndex << 8));
+                uiLabel = (((UInt32)LABELS.ADD_SECURITY_SEED & 0xFFFF00FF) | (m_nInternalIndex << 8));
                 uiTemp = 8;
-                WriteToDestination(ref arrTempDest, uiTemp2);
+                WriteToDestination(ref arrTempDest, uiLabel);
                 WriteToDestination(ref arrTempDest, uiTemp);
                 WriteToDestination(ref arrTempDest, m_arrSecuritySeed);
                 ///////////////////
