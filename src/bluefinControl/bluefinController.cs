@@ -308,14 +308,14 @@ namespace bluefinControl
 
             // The first byte goes out alone and the rest follow after nFirstCharSpacing ms.
             // Example: EX sends 0x45, waits 100 ms, then sends the other six bytes.
-            byte[] arrfirstByte = new byte[] { messageSent[0] };
+            byte[] arrFirstByte = new byte[] { messageSent[0] };
             byte[] arrRemainder = new byte[messageSent.Length - 1];
             for (int i = 1; i < messageSent.Length; i++)
             {
                 arrRemainder[i - 1] = messageSent[i];
             }
 
-            m_SerialPort.Write(arrfirstByte, 0, 1);
+            m_SerialPort.Write(arrFirstByte, 0, 1);
 
             if (nFirstCharSpacing > 0)
             {
@@ -433,19 +433,19 @@ namespace bluefinControl
 
         /// <summary>
         /// The two seed bytes form a big-endian 16-bit value, which is XORed with entries from two
-        /// tables. The entries are chosen by the low four bits of Seed1*Seed2, so the index is
+        /// tables. The entries are chosen by the low four bits of nSeed1*nSeed2, so the index is
         /// 0..15. Example: seeds 0x12 and 0x34 give input 0x1234 and index 0x3A8 &amp; 0x0F = 8.
         /// The key is returned high byte first.
         /// </summary>
-        private byte[] CalculateBluefinSecurity(byte Seed1, byte Seed2)
+        private byte[] CalculateBluefinSecurity(byte nSeed1, byte nSeed2)
         {
             byte[] arrResult = new byte[2];
 
-            short nSeedInput = (short)((Seed1 << 8) + (Seed2));
-            byte nT = (byte)((Seed1 * Seed2) & 0x0F);
+            short nSeedInput = (short)((nSeed1 << 8) + (nSeed2));
+            byte nTableIndex = (byte)((nSeed1 * nSeed2) & 0x0F);
 
-            short nSeedOutput = (short)(nSeedInput ^ HashTables.g_ADSCRAM1[nT]);
-            nSeedOutput ^= (short)(HashTables.g_ADSCRAM2[nT]);
+            short nSeedOutput = (short)(nSeedInput ^ HashTables.g_ADSCRAM1[nTableIndex]);
+            nSeedOutput ^= HashTables.g_ADSCRAM2[nTableIndex];
 
             arrResult[0] = (byte)((nSeedOutput >> 8) & 0xFF);
             arrResult[1] = (byte)(nSeedOutput & 0xFF);
@@ -487,9 +487,9 @@ namespace bluefinControl
                 }
             }
 
-            byte[] arrSecuritySeed = CalculateBluefinSecurity(nSeed1, nSeed2);
+            byte[] arrSecurityKey = CalculateBluefinSecurity(nSeed1, nSeed2);
 
-            byte[] arrSecurityReq2 = new byte[] { 0x4b, arrSecuritySeed[0], arrSecuritySeed[1] }; //K
+            byte[] arrSecurityReq2 = new byte[] { 0x4b, arrSecurityKey[0], arrSecurityKey[1] }; //K
             // The key reply must be 0x78 followed by two captured bytes, kept as status and
             // hardware version.
             short[][] arrGoodResponses2 = new short[][] { new short[] { 0x78, 0x0100, 0x0100 }, }; // Success reply + 2 Status bytes
@@ -537,19 +537,19 @@ namespace bluefinControl
                 case EResponses.Good:
                     strResult = "SUCCESS";
 
-                    byte[] serialNumberarr = new byte[8];
+                    byte[] arrSerialNumber = new byte[8];
                     for (int i = 0; i < 8; i++)
                     {
-                        serialNumberarr[i] = (byte)arrGoodResponses[response.nIndex][i];
+                        arrSerialNumber[i] = (byte)arrGoodResponses[response.nIndex][i];
                     }
-                    infoBluefin.strSerialNumber = System.Text.Encoding.ASCII.GetString(serialNumberarr);
+                    infoBluefin.strSerialNumber = System.Text.Encoding.ASCII.GetString(arrSerialNumber);
 
-                    byte[] versionArr = new byte[4];
+                    byte[] arrVersion = new byte[4];
                     for (int i = 20; i < 24; i++)
                     {
-                        versionArr[i - 20] = (byte)arrGoodResponses[response.nIndex][i];
+                        arrVersion[i - 20] = (byte)arrGoodResponses[response.nIndex][i];
                     }
-                    infoBluefin.strBluefinVersion = System.Text.Encoding.ASCII.GetString(versionArr);
+                    infoBluefin.strBluefinVersion = System.Text.Encoding.ASCII.GetString(arrVersion);
                     break;
                 case EResponses.Fail:
                     strResult = "Refused to get details";
@@ -591,12 +591,12 @@ namespace bluefinControl
                         infoBluefin.arrPCMType[i] = (byte)arrGoodResponses[response.nIndex][i+2];
                     }
 
-                    byte[] vinArr = new byte[17];
+                    byte[] arrVIN = new byte[17];
                     for (int i = 146; i < 163; i++)
                     {
-                        vinArr[i - 146] = (byte)arrGoodResponses[response.nIndex][i];
+                        arrVIN[i - 146] = (byte)arrGoodResponses[response.nIndex][i];
                     }
-                    infoBluefin.strVIN = System.Text.Encoding.ASCII.GetString(vinArr);
+                    infoBluefin.strVIN = System.Text.Encoding.ASCII.GetString(arrVIN);
                     break;
                 case EResponses.Fail:
                     strResult = "Refused to get details";
@@ -780,7 +780,7 @@ namespace bluefinControl
             return strResult;
         }
 
-        public string ProgramFirmwareVicarious(ProgressBar progress, int nProgressStart, int nProgressEnd, TextBlock textProgress, TextBlock textConnect, bool bShowText = true)
+        public string ProgramFirmwareVicarious(ProgressBar progress, int nProgressStart, int nProgressEnd, TextBlock textProgress, TextBlock textConnection, bool bShowText = true)
         {
             progress.Value = nProgressStart;
             if (bShowText == true)
@@ -792,8 +792,8 @@ namespace bluefinControl
 
             // Status line layout: bytes 0-7 and 16-23 are fixed text, and bytes 8-15 and 24-27 are
             // captured (256 is the 0x0100 wildcard).
-            short[] shortarrGoodResponses = new short[] { 0x42, 0x4C, 0x55, 0x45, 0x46, 0x49, 0x4E, 0x3A, 256, 256, 256, 256, 256, 256, 256, 256, 0x20, 0x53, 0x54, 0x41, 0x54, 0x55, 0x53, 0x3A, 256, 256, 256, 256 };
-            short[][] arrGoodResponses = new short[][] { shortarrGoodResponses };
+            short[] arrGoodStatusLine = new short[] { 0x42, 0x4C, 0x55, 0x45, 0x46, 0x49, 0x4E, 0x3A, 256, 256, 256, 256, 256, 256, 256, 256, 0x20, 0x53, 0x54, 0x41, 0x54, 0x55, 0x53, 0x3A, 256, 256, 256, 256 };
+            short[][] arrGoodResponses = new short[][] { arrGoodStatusLine };
             int nBlockNumber = 0;
 
             bool bSuccess = false;
@@ -801,7 +801,7 @@ namespace bluefinControl
 
             // Waits 30 s for each status line. Status 41 raises the next wait to 120 s, and any
             // good line resets it to 30.
-            double rTimeput = 30;
+            double rTimeout = 30;
 
             byte[] arrBroadCast = new byte[] { 0x50 }; //P
             // P is sent without waiting. The device then reports progress as status lines, each
@@ -811,7 +811,7 @@ namespace bluefinControl
             bool bListen = true;
             do
             {
-                Response response = Listen(rTimeput, arrGoodResponses, null);
+                Response response = Listen(rTimeout, arrGoodResponses, null);
                 switch (response.nType)
                 {
                     case EResponses.TimeOut:
@@ -819,7 +819,7 @@ namespace bluefinControl
                         strResult = "Unable to communicate with the target bluefin";
                         break;
                     case EResponses.Good:
-                        rTimeput = 30;
+                        rTimeout = 30;
                         // Bytes 24 and 25 are two ASCII decimal digits. Example: 0x35 and 0x32
                         // give (53-48)*10 + (50-48) = 52.
                         int nProgramStatus = (((arrGoodResponses[response.nIndex][24] & 0xFF) - 48) * 10) + ((arrGoodResponses[response.nIndex][25] & 0xFF) - 48);
@@ -876,7 +876,7 @@ namespace bluefinControl
                                 textProgress.Text = "Target bluefin entered bootloader mode";
                                 break;
                             case 41:
-                                rTimeput = 120;
+                                rTimeout = 120;
                                 textProgress.Text = "Target bluefin in bootloader recovery mode";
                                 break;
                             case 45:
@@ -910,7 +910,7 @@ namespace bluefinControl
                         }
                         // Puts the pattern array back. Captured entries keep the 0x0100 high byte,
                         // so it matches as wildcards again either way.
-                        arrGoodResponses[0] = shortarrGoodResponses;
+                        arrGoodResponses[0] = arrGoodStatusLine;
 
                         // Any failure code or 60 ends the loop; other codes keep listening. A
                         // timeout at any point ends it with the generic message.
@@ -1013,7 +1013,7 @@ namespace bluefinControl
             // arrFlash index 0 is nFlashStart. Reads use 1024-byte blocks with a 24-bit address.
             arrFlash = new byte[nFlashEnd - nFlashStart];
             int nBlockSize = 1024;
-            double progressValueDouble = (double)nProgressStart;
+            double dProgressValue = nProgressStart;
             // A double accumulator lets fractional steps add up. Example: 100 units over 256
             // blocks is 0.39 per block, which integer steps would lose.
             double dProgressIncrement = (((double)(nProgressEnd - nProgressStart)) / ((double)((nFlashEnd - nFlashStart) / nBlockSize)));
@@ -1049,23 +1049,23 @@ namespace bluefinControl
                 switch (response.nType)
                 {
                     case EResponses.Good:
-                        progressValueDouble += dProgressIncrement;
-                        progress.Value = (int)progressValueDouble;
+                        dProgressValue += dProgressIncrement;
+                        progress.Value = (int)dProgressValue;
                         // bBlank stays true only while the running XOR is zero after every byte,
                         // which holds only when every byte is zero.
                         bool bBlank = true;
-                        byte cs = 0;
+                        byte nChecksum = 0;
                         for (int i = 0; i < nBlockSize; i++)
                         {
                             arrFlash[nPos + i] = (byte)(arrGoodResponses[response.nIndex][i] & 0xFF);
-                            cs ^= (byte)(arrGoodResponses[response.nIndex][i] & 0xFF);
-                            if (cs != 0)
+                            nChecksum ^= (byte)(arrGoodResponses[response.nIndex][i] & 0xFF);
+                            if (nChecksum != 0)
                             {
                                 bBlank = false;
                             }
                         }
 
-                        if (cs != (byte)(arrGoodResponses[response.nIndex][nBlockSize] & 0xFF))
+                        if (nChecksum != (byte)(arrGoodResponses[response.nIndex][nBlockSize] & 0xFF))
                         {
                             strResult = "Read checksum error @ location " + nAddress.ToString("x6");
                             // Setting nAddress to nFlashEnd ends the loop after the increment.
@@ -1084,7 +1084,7 @@ namespace bluefinControl
                                 bReread = false;
                                 nAddress -= nBlockSize;
                                 nPos -= nBlockSize;
-                                progressValueDouble -= dProgressIncrement;
+                                dProgressValue -= dProgressIncrement;
                                 Thread.Sleep(100);
                                 break;
                             }
@@ -1092,7 +1092,7 @@ namespace bluefinControl
 
                         // Only true after a reread. A non-zero XOR means the second read was not
                         // all zero, so the earlier blank read is logged through the viewer.
-                        if ((!bReread) && (cs != 0))
+                        if ((!bReread) && (nChecksum != 0))
                         {
                             wndViewer.UpdateStatus("Bogus blank block reread correctly @ " + nAddress.ToString("x6"), 415);
                         }
@@ -1124,7 +1124,7 @@ namespace bluefinControl
             UpdateTextBlock(textProgress, "Reading bluefin data");
 
             int nBlockSize = 1024;
-            double progressValueDouble = (double)nProgressStart;
+            double dProgressValue = nProgressStart;
             double dProgressIncrement = (((double)(nProgressEnd - nProgressStart)) / ((double)((nFlashEnd - nFlashStart) / nBlockSize)));
 
             int nPos = 0;
@@ -1151,9 +1151,9 @@ namespace bluefinControl
                 switch (response.nType)
                 {
                     case EResponses.Good:
-                        progressValueDouble += dProgressIncrement;
-                        progress.Value = (int)progressValueDouble;
-                        byte cs = 0;
+                        dProgressValue += dProgressIncrement;
+                        progress.Value = (int)dProgressValue;
+                        byte nChecksum = 0;
                         // A mismatch ends the outer loop, but this block is still fully checked,
                         // and a checksum error in the same block replaces the mismatch message.
                         // arrCompare must cover nFlashEnd - nFlashStart bytes, with index 0 at
@@ -1166,9 +1166,9 @@ namespace bluefinControl
                                 nAddress = nFlashEnd;
                             }
 
-                            cs ^= (byte)(arrGoodResponses[response.nIndex][i] & 0xFF);
+                            nChecksum ^= (byte)(arrGoodResponses[response.nIndex][i] & 0xFF);
                         }
-                        if (cs != (byte)(arrGoodResponses[response.nIndex][nBlockSize] & 0xFF))
+                        if (nChecksum != (byte)(arrGoodResponses[response.nIndex][nBlockSize] & 0xFF))
                         {
                             strResult = "Read checksum error @ location " + nAddress.ToString("x6");
                             nAddress = nFlashEnd;
@@ -1201,7 +1201,7 @@ namespace bluefinControl
             int nBlockSize = 1024;
             // Float step per 1024-byte block, also used once per erased block. Example: a range of
             // 100 over 0x20000 bytes gives 100 / (131071 / 1024), about 0.78.
-            float programmingProgress = ((float)(nProgressEnd - nProgressStart) / ((float)(nFlashEnd - nFlashStart - 1) / nBlockSize));
+            float fProgressIncrement = ((float)(nProgressEnd - nProgressStart) / ((float)(nFlashEnd - nFlashStart - 1) / nBlockSize));
 
             int nPos = 0;
 
@@ -1220,11 +1220,11 @@ namespace bluefinControl
 
             for (int i = 0; i < nNumBlocks; i++)
             {
-                Response Preresponse = Listen(5, arrGoodPreEraseResponses, arrFailPreEraseResponses);
-                switch(Preresponse.nType)
+                Response responsePreErase = Listen(5, arrGoodPreEraseResponses, arrFailPreEraseResponses);
+                switch(responsePreErase.nType)
                 {
                     case EResponses.Good:
-                        progress.Value += programmingProgress;
+                        progress.Value += fProgressIncrement;
                         break;
                     case EResponses.Fail:
                         strResult = "Refused to erase flash block";
@@ -1259,14 +1259,14 @@ namespace bluefinControl
                 arrProcedure[4] = (byte)(nAddress & 0xFF);
                 arrProcedure[5] = (byte)((nBlockSize >> 8));
                 arrProcedure[6] = (byte)(nBlockSize & 0xFF);
-                int nCS = 0;
+                int nChecksum = 0;
                 for (int i = 0; i < nBlockSize; i++)
                 {
                     arrProcedure[i + 7] = arrFlash[nPos + i];
-                    nCS += arrFlash[nPos + i];
+                    nChecksum += arrFlash[nPos + i];
                 }
-                arrProcedure[nBlockSize + 7] = (byte)((nCS >> 8) & 0xFF);
-                arrProcedure[nBlockSize + 8] = (byte)(nCS & 0xFF);
+                arrProcedure[nBlockSize + 7] = (byte)((nChecksum >> 8) & 0xFF);
+                arrProcedure[nBlockSize + 8] = (byte)(nChecksum & 0xFF);
 
                 short[][] arrGoodResponses = new short[][] { new short[] { 0x78 }, }; // Good response
                 short[][] arrFailResponses = new short[][] { new short[] { 0x86 } }; // ? - Program Mode
@@ -1275,7 +1275,7 @@ namespace bluefinControl
                 switch (response.nType)
                 {
                     case EResponses.Good:
-                        progress.Value += programmingProgress;
+                        progress.Value += fProgressIncrement;
                         break;
                     // A refusal or timeout of the write itself returns at once. There is no
                     // validation or retry, and progress is not set to the end.
@@ -1300,15 +1300,15 @@ namespace bluefinControl
 
                 short[][] arrFailValidateResponses = new short[][] { new short[] { 0x86 } }; // ? - Program Mode
 
-                Response Validateresponse = SendMessage(3, arrValidateProcedure, arrGoodValidateResponses, arrFailValidateResponses);
+                Response responseValidate = SendMessage(3, arrValidateProcedure, arrGoodValidateResponses, arrFailValidateResponses);
                 bool bBadResponse = false;
-                switch (Validateresponse.nType)
+                switch (responseValidate.nType)
                 {
                     case EResponses.Good:
                         byte nValidateChecksum = 0;
                         for (int i = 0; i < nBlockSize; i++)
                         {
-                            if (arrFlash[nPos + i] == (byte)(arrGoodValidateResponses[Validateresponse.nIndex][i] & 0xFF))
+                            if (arrFlash[nPos + i] == (byte)(arrGoodValidateResponses[responseValidate.nIndex][i] & 0xFF))
                             {
                                 // This is the XOR of the written bytes that matched, compared with
                                 // the device checksum byte. After a mismatch the loop stops, so
@@ -1323,7 +1323,7 @@ namespace bluefinControl
                                 break;
                             }
                         }
-                        if ((byte)(arrGoodValidateResponses[Validateresponse.nIndex][nBlockSize] & 0xFF) != nValidateChecksum)
+                        if ((byte)(arrGoodValidateResponses[responseValidate.nIndex][nBlockSize] & 0xFF) != nValidateChecksum)
                         {
                             strResult = "Validation checksum error @ location " + nAddress.ToString("x6") + "\n\nDO NOT PROGRAM YOUR CAR.\n\nIf this is the first time your bluefin has failed to program please try again.\n\nIf this has failed more than once, please go to settings (in the bottom left corner of the main screen) and change Comms Speed from 'Fast' to 'Standard' and then try again.";
                             bBadResponse = true;
@@ -1461,9 +1461,9 @@ namespace bluefinControl
             short[][] arrGoodResponses = new short[][] { new short[] { 0x100 }, }; // Dummy Good response
             short[][] arrFailResponses = new short[][] { new short[] { 0x100 } }; // Dummy FAil response
 
-            bool bListen = false;
+            bool bTimedOut = false;
             SendMessage(0, arrCheckMessage, null, null, false);
-            while (bListen == false)
+            while (bTimedOut == false)
             {
                 Response response = Listen(10, arrGoodResponses, arrFailResponses);
                 switch (response.nType)
@@ -1473,7 +1473,7 @@ namespace bluefinControl
                     case EResponses.Fail:
                         break;
                     case EResponses.TimeOut:
-                        bListen = true;
+                        bTimedOut = true;
                         break;
                 }
             }
@@ -1494,9 +1494,9 @@ namespace bluefinControl
             short[][] arrGoodResponses = new short[][] { new short[] { 0x100 }, }; // Dummy Good response
             short[][] arrFailResponses = new short[][] { new short[] { 0x100 } }; // Dummy FAil response
 
-            bool bListen = false;
+            bool bTimedOut = false;
             SendMessage(0, arrMessage, null, null, false);
-            while (bListen == false)
+            while (bTimedOut == false)
             {
                 Response response = Listen(10, arrGoodResponses, arrFailResponses);
                 switch (response.nType)
@@ -1506,21 +1506,21 @@ namespace bluefinControl
                     case EResponses.Fail:
                         break;
                     case EResponses.TimeOut:
-                        bListen = true;
+                        bTimedOut = true;
                         break;
                 }
             }
             return strResult;
         }
 
-        public string SetFeature(Features Feature, FeatureState State)
+        public string SetFeature(Features eFeature, FeatureState eState)
         {
             string strResult = "SUCCESS";
 
             byte[] arrSetMessage = new byte[3];
             arrSetMessage[0] = 0x46;
-            arrSetMessage[1] = (byte)State;
-            arrSetMessage[2] = (byte)Feature;
+            arrSetMessage[1] = (byte)eState;
+            arrSetMessage[2] = (byte)eFeature;
 
             // The good reply is three 0x78 bytes. A fixed 1000 ms pause follows the first byte.
             // Only Fail or TimeOut changes the result.
