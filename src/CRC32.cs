@@ -13,8 +13,8 @@ class CRC32
 
         for (int i = 0; i < arrBuffer.Length; i++)
         {
-            nIndex = (byte)(((uint)arrBuffer[i]) ^ (((uint)nCRC) & 0xFF));
-            nCRC = (uint)((nCRC >> 8) ^ m_arrTable[nIndex]);
+            nIndex = (byte)(arrBuffer[i] ^ (nCRC & 0xFF));
+            nCRC = (nCRC >> 8) ^ m_arrTable[nIndex];
         }
 
         return nCRC;
@@ -32,7 +32,7 @@ class CRC32
             {
                 if ( 0x01 == (reverse & 0x01))
                 {
-                    reverse = (uint)( (reverse >> 1) ^ 0xEDB88320);
+                    reverse = (reverse >> 1) ^ 0xEDB88320;
                 }
                 else
                 {
