@@ -206,7 +206,7 @@ namespace bluefinDesktop
 					regSubKey.SetValue("Details Changed", "1");
 					strDetails = "1";
 				}
-				viewBluefin.DetailsChanged = strDetails == "1" ? true : false;
+				viewBluefin.DetailsChanged = strDetails == "1";
 			}
 			catch (System.Security.SecurityException ex)
 			{
